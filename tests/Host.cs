@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using HSPKCS11Utils;
 using HSPKCS11Wrapper;
 using HSSmartCardProcessor;
@@ -55,6 +56,22 @@ namespace OTP11Proc.Tests
 			Assert.Equal(PKCS11ReturnCode.CKR_OK, wrapper.C_OpenSession(slotID, readWrite, out uint opened));
 			Assert.Equal(PKCS11ReturnCode.CKR_OK, wrapper.C_Login(opened, CK_USER_TYPE.CKU_USER, UserPin, (uint)UserPin.Length));
 			return opened;
+		}
+
+		/// <summary>The card's entries as the host lists them; CKR_CARD_CONTENT_NOT_FOUND lists none.</summary>
+		public List<IP11CardContentEntry> Entries()
+		{
+			List<IP11CardContentEntry> entries = null;
+			PKCS11ReturnCode rv = processor.OnSearchForAssociatedCardContentEntries(wrapper, token, session, null, P11CONTENTSRCH.Q_NONE, ref entries);
+			Assert.Contains(rv, new[] { PKCS11ReturnCode.CKR_OK, PKCS11ReturnCode.CKR_CARD_CONTENT_NOT_FOUND });
+			Assert.Equal(rv == PKCS11ReturnCode.CKR_OK, entries.Count > 0);
+			return entries;
+		}
+
+		public PKCS11ReturnCode CreateKeyPair(string label, P11KeyPairType type)
+		{
+			var details = new P11ContentEntryKeyDetails() { keyPairType = type, keyPairSize = P11KeyPairSize.RSA1024, P11KeyType = P11KeyTypes.RSA };
+			return processor.OnProcessCreateAssociatedKeyPair(wrapper, token, session, Encoding.ASCII.GetBytes(label), details, Entries(), out _, out _);
 		}
 
 		public void Dispose()
