@@ -59,7 +59,7 @@ namespace HSSCardISO7816
 				return SCardFunctionReturnCodes.SCARD_E_UNKNOWN_READER;
 			}
 			StandInCard.Pin cardPin = pinType == APDUPIN.AdminPin ? card.soPin : card.userPin;
-			SCardFunctionReturnCodes rv = Check(cardPin, pin);
+			SCardFunctionReturnCodes rv = cardPin.Verify(pin);
 			if (rv != SCardFunctionReturnCodes.SCARD_W_CHV_BLOCKED)
 			{
 				retries = cardPin.Tries;
@@ -70,7 +70,7 @@ namespace HSSCardISO7816
 		public SCardFunctionReturnCodes ChangeAdminPin(string readerName, string oldAdminPin, string newAdminPin)
 		{
 			StandInCard card = StandInCard.ByReader(readerName);
-			SCardFunctionReturnCodes rv = card == null ? SCardFunctionReturnCodes.SCARD_E_UNKNOWN_READER : Check(card.soPin, oldAdminPin);
+			SCardFunctionReturnCodes rv = card == null ? SCardFunctionReturnCodes.SCARD_E_UNKNOWN_READER : card.soPin.Verify(oldAdminPin);
 			if (rv == SCardFunctionReturnCodes.SCARD_S_SUCCESS)
 			{
 				card.soPin.Value = newAdminPin;
@@ -82,26 +82,13 @@ namespace HSSCardISO7816
 		public SCardFunctionReturnCodes UnblockUserPin(string readerName, string adminPin, string newUserPin)
 		{
 			StandInCard card = StandInCard.ByReader(readerName);
-			SCardFunctionReturnCodes rv = card == null ? SCardFunctionReturnCodes.SCARD_E_UNKNOWN_READER : Check(card.soPin, adminPin);
+			SCardFunctionReturnCodes rv = card == null ? SCardFunctionReturnCodes.SCARD_E_UNKNOWN_READER : card.soPin.Verify(adminPin);
 			if (rv == SCardFunctionReturnCodes.SCARD_S_SUCCESS)
 			{
 				card.userPin.Value = newUserPin;
 				card.userPin.Tries = StandInCard.Pin.MaxTries;
 			}
 			return rv;
-		}
-
-		private static SCardFunctionReturnCodes Check(StandInCard.Pin pin, string value)
-		{
-			switch (pin.Verify(value))
-			{
-				case StandInCard.PinResult.Verified:
-					return SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-				case StandInCard.PinResult.Wrong:
-					return SCardFunctionReturnCodes.SCARD_W_WRONG_CHV;
-				default:
-					return SCardFunctionReturnCodes.SCARD_W_CHV_BLOCKED;
-			}
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using HSPKCS11Utils;
 using HSUtils;
 using Attributes = System.Collections.Generic.Dictionary<HSPKCS11Wrapper.CK_ATTRIBUTE_TYPE, byte[]>;
 
@@ -88,7 +89,7 @@ namespace HSPKCS11Wrapper
 		public PKCS11ReturnCode C_Login(uint session, CK_USER_TYPE userType, string pin, uint pinLen)
 		{
 			PKCS11ReturnCode rv = Find(session, out Session s, out StandInCard card);
-			if (rv == PKCS11ReturnCode.CKR_OK && (rv = Check(userType == CK_USER_TYPE.CKU_SO ? card.soPin : card.userPin, pin)) == PKCS11ReturnCode.CKR_OK)
+			if (rv == PKCS11ReturnCode.CKR_OK && (rv = PKCS11Utilities.SCardReturnCodeToPKCS11ReturnCode((userType == CK_USER_TYPE.CKU_SO ? card.soPin : card.userPin).Verify(pin))) == PKCS11ReturnCode.CKR_OK)
 			{
 				s.user = userType;
 			}
@@ -116,7 +117,7 @@ namespace HSPKCS11Wrapper
 				return rv;
 			}
 			StandInCard.Pin pin = s.user == CK_USER_TYPE.CKU_SO ? card.soPin : card.userPin;
-			if ((rv = Check(pin, oldPin)) == PKCS11ReturnCode.CKR_OK)
+			if ((rv = PKCS11Utilities.SCardReturnCodeToPKCS11ReturnCode(pin.Verify(oldPin))) == PKCS11ReturnCode.CKR_OK)
 			{
 				pin.Value = newPin;
 			}
@@ -281,19 +282,6 @@ namespace HSPKCS11Wrapper
 				rv = PKCS11ReturnCode.CKR_OBJECT_HANDLE_INVALID;
 			}
 			return rv;
-		}
-
-		private static PKCS11ReturnCode Check(StandInCard.Pin pin, string value)
-		{
-			switch (pin.Verify(value))
-			{
-				case StandInCard.PinResult.Verified:
-					return PKCS11ReturnCode.CKR_OK;
-				case StandInCard.PinResult.Wrong:
-					return PKCS11ReturnCode.CKR_PIN_INCORRECT;
-				default:
-					return PKCS11ReturnCode.CKR_PIN_LOCKED;
-			}
 		}
 
 		/// <summary>Copies a template's attribute bytes out of unmanaged memory.</summary>

@@ -3,14 +3,13 @@
 // Static state: tests use their own reader names, or run serially.
 using System;
 using System.Collections.Generic;
+using HSWinSCard;
 using Attributes = System.Collections.Generic.Dictionary<HSPKCS11Wrapper.CK_ATTRIBUTE_TYPE, byte[]>;
 
 namespace HSPKCS11Wrapper
 {
 	public class StandInCard
 	{
-		public enum PinResult { Verified, Wrong, Blocked }
-
 		public class Pin
 		{
 			public const int MaxTries = 3;
@@ -23,19 +22,19 @@ namespace HSPKCS11Wrapper
 			}
 
 			/// <summary>A right PIN resets the tries; a wrong one lowers them, and none left blocks the PIN.</summary>
-			public PinResult Verify(string pin)
+			public SCardFunctionReturnCodes Verify(string pin)
 			{
 				if (Tries == 0)
 				{
-					return PinResult.Blocked;
+					return SCardFunctionReturnCodes.SCARD_W_CHV_BLOCKED;
 				}
 				if (pin != Value)
 				{
 					Tries--;
-					return PinResult.Wrong;
+					return SCardFunctionReturnCodes.SCARD_W_WRONG_CHV;
 				}
 				Tries = MaxTries;
-				return PinResult.Verified;
+				return SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 			}
 		}
 
