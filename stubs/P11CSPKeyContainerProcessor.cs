@@ -190,7 +190,11 @@ namespace HSPKCS11Utils
 					OnFindAssocObject(wrapper, tokenDetails, session, (byte[])entry.associationReference, ref objCont, ref addObject, ref result);
 					return addObject;
 				});
-				switch (owner == null ? null : objCont.getClassType())
+				if (owner == null)
+				{
+					continue;
+				}
+				switch (objCont.getClassType())
 				{
 					case CK_OBJECT.CKO_PRIVATE_KEY:
 						owner.privateKeyObject = objCont;
