@@ -140,12 +140,12 @@ namespace HSPKCS11Wrapper
 		{
 			publicKey = privateKey = 0;
 			PKCS11ReturnCode rv = Find(session, out _, out StandInCard card);
-			Attributes publicAttributes = Read(publicKeyTemplate);
-			Attributes privateAttributes = Read(privateKeyTemplate);
 			if (rv != PKCS11ReturnCode.CKR_OK)
 			{
 				return rv;
 			}
+			Attributes publicAttributes = Read(publicKeyTemplate);
+			Attributes privateAttributes = Read(privateKeyTemplate);
 			if (!publicAttributes.TryGetValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS_BITS, out byte[] bits))
 			{
 				return PKCS11ReturnCode.CKR_TEMPLATE_INCOMPLETE;
