@@ -1747,8 +1747,35 @@ namespace OTP11Proc
 
                     var assocIDs = AssociationIDString(ckdD[0].associationID);
 
-                    // Only the container object of the first match is destroyed here. The
-                    // certificate and key objects are not touched by this method.
+                    // The first match's objects are destroyed in the order certificate, public key,
+                    // private key, container. A failed destroy is logged and the rest still go.
+                    if (ckdD[0].certificateObject != null)
+                    {
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].certificateObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        {
+                            lastKnownReturnCode = pkcsRetVal;
+                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy certificate object for key container '" + assocIDs + "'");
+                        }
+                    }
+
+                    if (ckdD[0].publicKeyObject != null)
+                    {
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].publicKeyObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        {
+                            lastKnownReturnCode = pkcsRetVal;
+                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Public Key object for key container '" + assocIDs + "'");
+                        }
+                    }
+
+                    if (ckdD[0].privateKeyObject != null)
+                    {
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].privateKeyObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        {
+                            lastKnownReturnCode = pkcsRetVal;
+                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Private Key object for key container '" + assocIDs + "'");
+                        }
+                    }
+
                     if (ckdD[0].containerObject != null)
                     {
                         if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].containerObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)

@@ -64,11 +64,7 @@ namespace OTP11Proc.Tests
 				Assert.Equal(PKCS11ReturnCode.CKR_OK, host.CreateKeyPair("Signing", P11KeyPairType.Signature));
 				Assert.Equal(PKCS11ReturnCode.CKR_KEY_CONTAINER_LIMIT_REACHED, host.CreateKeyPair("Exchange", P11KeyPairType.KeyExchange));
 				Assert.Single(host.Entries());
-				var objects = new uint[8];
-				host.wrapper.C_FindObjectsInit(host.session, new CK_ATTRIBUTE?[0]);
-				host.wrapper.C_FindObjects(host.session, objects, 8, out uint count);
-				host.wrapper.C_FindObjectsFinal(host.session);
-				Assert.Equal(3u, count);
+				Assert.Equal(3u, host.ObjectCount());
 			}
 		}
 
@@ -127,12 +123,21 @@ namespace OTP11Proc.Tests
 			{
 				host.CreateKeyPair("Signing", P11KeyPairType.Signature);
 				host.CreateKeyPair("Exchange", P11KeyPairType.KeyExchange);
+				IP11CardContentEntry signing = host.Entries().Single(entry => Encoding.ASCII.GetString(entry.associationID) == "Signing");
+				Assert.Equal(PKCS11ReturnCode.CKR_OK, host.processor.GetAssociationReference(host.wrapper, host.token, host.session, signing.associationID, signing, out byte[] reference));
+				Assert.Equal(PKCS11ReturnCode.CKR_OK, host.processor.OnCreatePopulatedX509CertificateTemplate(Certificate("CN=Card User"), reference, out CK_ATTRIBUTE?[] template));
+				Assert.Equal(PKCS11ReturnCode.CKR_OK, host.wrapper.C_CreateObject(host.session, template, out _));
+				PKCS11CKAUtils.destroyAttributes(ref template);
+				Assert.Equal(7u, host.ObjectCount());
+
 				Assert.Equal(PKCS11ReturnCode.CKR_OK, host.processor.OnDeleteAssociatedCardContentByAssociationID(host.wrapper, host.token, host.session, Encoding.ASCII.GetBytes("Signing"), false));
 				Assert.Equal(new[] { "Exchange" }, host.Entries().Select(entry => Encoding.ASCII.GetString(entry.associationID)));
+				Assert.Equal(3u, host.ObjectCount());
 
 				host.CreateKeyPair("Signing", P11KeyPairType.Signature);
 				Assert.Equal(PKCS11ReturnCode.CKR_OK, host.processor.OnDeleteAssociatedCardContentByAssociationID(host.wrapper, host.token, host.session, Encoding.ASCII.GetBytes("Sig"), true));
 				Assert.Equal(new[] { "Exchange" }, host.Entries().Select(entry => Encoding.ASCII.GetString(entry.associationID)));
+				Assert.Equal(3u, host.ObjectCount());
 			}
 		}
 

@@ -68,6 +68,16 @@ namespace OTP11Proc.Tests
 			return entries;
 		}
 
+		/// <summary>How many objects the active applet holds, entries' or not.</summary>
+		public uint ObjectCount()
+		{
+			var objects = new uint[16];
+			Assert.Equal(PKCS11ReturnCode.CKR_OK, wrapper.C_FindObjectsInit(session, new CK_ATTRIBUTE?[0]));
+			Assert.Equal(PKCS11ReturnCode.CKR_OK, wrapper.C_FindObjects(session, objects, (uint)objects.Length, out uint count));
+			Assert.Equal(PKCS11ReturnCode.CKR_OK, wrapper.C_FindObjectsFinal(session));
+			return count;
+		}
+
 		public PKCS11ReturnCode CreateKeyPair(string label, P11KeyPairType type)
 		{
 			var details = new P11ContentEntryKeyDetails() { keyPairType = type, keyPairSize = P11KeyPairSize.RSA1024, P11KeyType = P11KeyTypes.RSA };
