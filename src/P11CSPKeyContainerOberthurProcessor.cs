@@ -761,9 +761,13 @@ namespace OTP11Proc
                             name = Marshal.PtrToStringAnsi(initArgs.pReserved);
 
                             // The name is parsed back into the enum. A name that does not parse
-                            // falls to the catch below and becomes CSP. A zero pReserved leaves
-                            // the applet as Undefined, not CSP.
+                            // falls to the catch below and becomes CSP. A zero pReserved means no
+                            // applet was chosen, and CSP is used.
                             applet = name.ToEnum<PKCS11OberthurApplets>();
+                        }
+                        else
+                        {
+                            applet = PKCS11OberthurApplets.CSP;
                         }
                     }
                     catch (Exception ex) //eat exception and use default

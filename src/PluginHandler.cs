@@ -135,9 +135,8 @@ namespace OTP11Proc
 				Exception exception = exception1;
 				HSPKCS11Wrapper.PKCS11ReturnCode pKCS11ReturnCode = 0;
 				string str = null;
-				// Only an exact PKCS11Exception keeps its own code; a CommonException thrown above
-				// maps to E_GENERALERROR, so a failed uninitialize result is replaced rather than
-				// returned.
+				// An exact PKCS11Exception keeps its own code, mapped; the CommonException thrown
+				// above keeps the failed uninitialize result.
 				if (exception.GetType() != typeof(HSPKCS11Wrapper.PKCS11Exception))
 				{
 					pKCS11ReturnCode = HSPKCS11Wrapper.PKCS11ReturnCode.E_GENERALERROR;
@@ -150,6 +149,10 @@ namespace OTP11Proc
 				}
 				NLog.LogManager.GetCurrentClassLogger()?.Error(str);
 				func = HSPKCS11Utils.PKCS11Utilities.PKCS11ReturnCodeToCommonReturnCode(pKCS11ReturnCode);
+				if (exception.GetType() == typeof(HSUtils.CommonException))
+				{
+					func = (exception as HSUtils.CommonException).returnCode;
+				}
 			}
 			return func;
 		}
