@@ -14,7 +14,7 @@ namespace OTP11Proc
 
 		public static HSUtils.CommonReturnCode SetupProcessor(Dictionary<string, string> initializeArguments, out HSSmartCardProcessor.SCardProcessorPluginFlags outFlags)
 		{
-			HSUtils.CommonReturnCode func = 0;
+			HSUtils.CommonReturnCode returnCode = HSUtils.CommonReturnCode.S_OK;
 			HSSmartCardProcessor.SCardProcessorPluginFlags sCardProcessorPluginFlag = 0;
 			try
 			{
@@ -28,7 +28,6 @@ namespace OTP11Proc
 				{
 					throw new HSUtils.CommonException("The 'P11LibraryPath' setting variable is not present or it's value is missing", HSUtils.CommonReturnCode.E_BADARG);
 				}
-				object _singletonGuard = PluginHandler._singletonGuard;
 				Monitor.Enter(_singletonGuard);
 				try
 				{
@@ -37,10 +36,10 @@ namespace OTP11Proc
 					{
 						throw new HSUtils.CommonException("Failed to create instance of P11CSPKeyContainerOberthurProcessor", HSUtils.CommonReturnCode.E_NOMEMORY);
 					}
-					func = p11CSPKeyContainerOberthurProcessor.InitializeProcessor(initializeArguments);
-					if (func != HSUtils.CommonReturnCode.S_OK)
+					returnCode = p11CSPKeyContainerOberthurProcessor.InitializeProcessor(initializeArguments);
+					if (returnCode != HSUtils.CommonReturnCode.S_OK)
 					{
-						throw new HSUtils.CommonException("Failed to initialize the P11CSPKeyContainerOberthurProcessor", func);
+						throw new HSUtils.CommonException("Failed to initialize the P11CSPKeyContainerOberthurProcessor", returnCode);
 					}
 					// The shared instance is replaced only after InitializeProcessor returns S_OK;
 					// a repeated call overwrites the previous instance without uninitializing it.
@@ -52,24 +51,23 @@ namespace OTP11Proc
 					Monitor.Exit(_singletonGuard);
 				}
 			}
-			catch (Exception exception1)
+			catch (Exception exception)
 			{
-				Exception exception = exception1;
-				string str = null;
+				string logText = null;
 				sCardProcessorPluginFlag = 0;
 				// Exact type test: a subclass of CommonException is reported as
 				// E_GENERICEXCEPTION, not with its own return code.
 				if (exception.GetType() != typeof(HSUtils.CommonException))
 				{
-					func = HSUtils.CommonReturnCode.E_GENERICEXCEPTION;
-					str = string.Concat("Exception Occurred - ", exception.Message, ".");
+					returnCode = HSUtils.CommonReturnCode.E_GENERICEXCEPTION;
+					logText = string.Concat("Exception Occurred - ", exception.Message, ".");
 				}
 				else
 				{
-					func = (exception as HSUtils.CommonException).returnCode;
-					str = string.Concat("Common Exception Occurred - ", exception.Message);
+					returnCode = (exception as HSUtils.CommonException).returnCode;
+					logText = string.Concat("Common Exception Occurred - ", exception.Message);
 				}
-				NLog.LogManager.GetCurrentClassLogger()?.Error(str);
+				NLog.LogManager.GetCurrentClassLogger()?.Error(logText);
 			}
 			finally
 			{
@@ -77,25 +75,24 @@ namespace OTP11Proc
 				// success, zero after any failure.
 				outFlags = sCardProcessorPluginFlag;
 			}
-			return func;
+			return returnCode;
 		}
 
 		public static object GetProcessorInstance(Dictionary<string, string> instanceArguments, object initObj)
 		{
-			object func;
-			object _singletonGuard = PluginHandler._singletonGuard;
+			object instance;
 			Monitor.Enter(_singletonGuard);
 			try
 			{
 				// Returns null if setup has not succeeded or teardown has run; every caller gets
 				// the same shared object.
-				func = PluginHandler._OTP11CSPSCardInstance;
+				instance = PluginHandler._OTP11CSPSCardInstance;
 			}
 			finally
 			{
 				Monitor.Exit(_singletonGuard);
 			}
-			return func;
+			return instance;
 		}
 
 		public static HSUtils.CommonReturnCode ReleaseProcessorInstance(ref object instance)
@@ -107,20 +104,18 @@ namespace OTP11Proc
 
 		public static HSUtils.CommonReturnCode TearDownProcessor()
 		{
-			HSUtils.CommonReturnCode func = 0;
+			HSUtils.CommonReturnCode returnCode = HSUtils.CommonReturnCode.S_OK;
 			try
 			{
-				object _singletonGuard = PluginHandler._singletonGuard;
 				Monitor.Enter(_singletonGuard);
 				try
 				{
 					if (PluginHandler._OTP11CSPSCardInstance != null)
 					{
-						HSUtils.CommonReturnCode commonReturnCode = PluginHandler._OTP11CSPSCardInstance.UninitializeProcessor();
-						func = commonReturnCode;
-						if (commonReturnCode != HSUtils.CommonReturnCode.S_OK)
+						returnCode = PluginHandler._OTP11CSPSCardInstance.UninitializeProcessor();
+						if (returnCode != HSUtils.CommonReturnCode.S_OK)
 						{
-							throw new HSUtils.CommonException("Failed to uninitialize the P11CSPKeyContainerOberthurProcessor", func);
+							throw new HSUtils.CommonException("Failed to uninitialize the P11CSPKeyContainerOberthurProcessor", returnCode);
 						}
 						PluginHandler._OTP11CSPSCardInstance = null;
 					}
@@ -130,31 +125,30 @@ namespace OTP11Proc
 					Monitor.Exit(_singletonGuard);
 				}
 			}
-			catch (Exception exception1)
+			catch (Exception exception)
 			{
-				Exception exception = exception1;
-				HSPKCS11Wrapper.PKCS11ReturnCode pKCS11ReturnCode = 0;
-				string str = null;
+				HSPKCS11Wrapper.PKCS11ReturnCode pKCS11ReturnCode = HSPKCS11Wrapper.PKCS11ReturnCode.CKR_OK;
+				string logText = null;
 				// An exact PKCS11Exception keeps its own code, mapped; the CommonException thrown
 				// above keeps the failed uninitialize result.
 				if (exception.GetType() != typeof(HSPKCS11Wrapper.PKCS11Exception))
 				{
 					pKCS11ReturnCode = HSPKCS11Wrapper.PKCS11ReturnCode.E_GENERALERROR;
-					str = string.Concat("Exception Occurred - ", exception.Message, ".");
+					logText = string.Concat("Exception Occurred - ", exception.Message, ".");
 				}
 				else
 				{
 					pKCS11ReturnCode = (exception as HSPKCS11Wrapper.PKCS11Exception).returnCode;
-					str = string.Concat("Common Exception Occurred - ", exception.Message);
+					logText = string.Concat("Common Exception Occurred - ", exception.Message);
 				}
-				NLog.LogManager.GetCurrentClassLogger()?.Error(str);
-				func = HSPKCS11Utils.PKCS11Utilities.PKCS11ReturnCodeToCommonReturnCode(pKCS11ReturnCode);
+				NLog.LogManager.GetCurrentClassLogger()?.Error(logText);
+				returnCode = HSPKCS11Utils.PKCS11Utilities.PKCS11ReturnCodeToCommonReturnCode(pKCS11ReturnCode);
 				if (exception.GetType() == typeof(HSUtils.CommonException))
 				{
-					func = (exception as HSUtils.CommonException).returnCode;
+					returnCode = (exception as HSUtils.CommonException).returnCode;
 				}
 			}
-			return func;
+			return returnCode;
 		}
 	}
 }
