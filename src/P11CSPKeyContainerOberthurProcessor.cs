@@ -1700,7 +1700,7 @@ namespace OTP11Proc
         {
             PKCS11ReturnCode pkcsRetVal = PKCS11ReturnCode.CKR_OK;
             PKCS11ReturnCode lastKnownReturnCode = PKCS11ReturnCode.CKR_OK;
-            List <IP11CardContentEntry> ckdD = null;
+            List<IP11CardContentEntry> keyConts = null;
 
             try
             {
@@ -1729,7 +1729,7 @@ namespace OTP11Proc
 
                 // partial chooses a partial match on the association ID instead of an exact one.
                 // Only the first returned entry is acted on below.
-                if ((pkcsRetVal = OnSearchForAssociatedCardContentEntries(wrapper, tokenDetails, hSession, associationID, (partial ? P11CONTENTSRCH.Q_PARTIAL : P11CONTENTSRCH.Q_EXACT) | P11CONTENTSRCH.Q_DELETE | P11CONTENTSRCH.Q_MODIFIABLE, ref ckdD)) != PKCS11ReturnCode.CKR_OK)
+                if ((pkcsRetVal = OnSearchForAssociatedCardContentEntries(wrapper, tokenDetails, hSession, associationID, (partial ? P11CONTENTSRCH.Q_PARTIAL : P11CONTENTSRCH.Q_EXACT) | P11CONTENTSRCH.Q_DELETE | P11CONTENTSRCH.Q_MODIFIABLE, ref keyConts)) != PKCS11ReturnCode.CKR_OK)
                 {
                     if (pkcsRetVal == PKCS11ReturnCode.CKR_CARD_CONTENT_NOT_FOUND)
                     {
@@ -1744,45 +1744,45 @@ namespace OTP11Proc
                 {
                     // A successful search that yields no entries is reported as CKR_GENERAL_ERROR,
                     // unlike the not-found path above, which only warns.
-                    if (ckdD == null || ckdD.Count <= 0)
+                    if (keyConts == null || keyConts.Count <= 0)
                     {
                         throw new PKCS11Exception("P11 Container entries is invalid", PKCS11ReturnCode.CKR_GENERAL_ERROR);
                     }
 
-                    var assocIDs = AssociationIDString(ckdD[0].associationID);
+                    var assocIDs = AssociationIDString(keyConts[0].associationID);
 
                     // The first match's objects are destroyed in the order certificate, public key,
                     // private key, container. A failed destroy is logged and the rest still go.
-                    if (ckdD[0].certificateObject != null)
+                    if (keyConts[0].certificateObject != null)
                     {
-                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].certificateObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, keyConts[0].certificateObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
                         {
                             lastKnownReturnCode = pkcsRetVal;
                             LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy certificate object for key container '" + assocIDs + "'");
                         }
                     }
 
-                    if (ckdD[0].publicKeyObject != null)
+                    if (keyConts[0].publicKeyObject != null)
                     {
-                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].publicKeyObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, keyConts[0].publicKeyObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
                         {
                             lastKnownReturnCode = pkcsRetVal;
                             LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Public Key object for key container '" + assocIDs + "'");
                         }
                     }
 
-                    if (ckdD[0].privateKeyObject != null)
+                    if (keyConts[0].privateKeyObject != null)
                     {
-                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].privateKeyObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, keyConts[0].privateKeyObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
                         {
                             lastKnownReturnCode = pkcsRetVal;
                             LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Private Key object for key container '" + assocIDs + "'");
                         }
                     }
 
-                    if (ckdD[0].containerObject != null)
+                    if (keyConts[0].containerObject != null)
                     {
-                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, ckdD[0].containerObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
+                        if ((pkcsRetVal = wrapper.C_DestroyObject(hSession, keyConts[0].containerObject.getObjectHandle())) != PKCS11ReturnCode.CKR_OK)
                         {
                             lastKnownReturnCode = pkcsRetVal;
                             LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Key Container object for key container '" + assocIDs + "'");
