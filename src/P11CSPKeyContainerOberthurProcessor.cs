@@ -832,9 +832,7 @@ namespace OTP11Proc
                 // sessions after the applet switch.
                 lock (wrapper)
                 {
-                    bool isInitialized = wrapper.isInitialized;
-
-                    if (isInitialized == true)
+                    if (wrapper.isInitialized)
                     {
                         wrapper.C_CloseAllSessions(tokenDetails.parentSlot.slotID);
 
@@ -1111,7 +1109,7 @@ namespace OTP11Proc
                 {
                     throw new PKCS11Exception("Failed to create CKA_CLASS attribute", pkcsRetVal);
                 }
-                pubKeyTmpl[0] = new CK_ATTRIBUTE?(tmpAttrb.Value);
+                pubKeyTmpl[0] = tmpAttrb;
 
                 tmpAttrb = null;
 
@@ -1344,7 +1342,6 @@ namespace OTP11Proc
         {
             PKCS11ReturnCode pkcsRetVal = PKCS11ReturnCode.CKR_OK;
             bool isTrue = true;
-            bool isTrue2 = true;
             byte[] dataTerm = new byte[] { 0x01, 0x00, 0x01 };
             CK_ATTRIBUTE? tmpAttrb = null;
             CK_ATTRIBUTE?[] privKeyTmpl = null;
@@ -1427,7 +1424,7 @@ namespace OTP11Proc
                 else if (keyPairDetails.keyPairType == P11KeyPairType.KeyExchange)
                 {
                     /* CKA_DECRYPT */
-                    pkcsRetVal = createAttribute(HSPKCS11Wrapper.CK_ATTRIBUTE_TYPE.CKA_DECRYPT, isTrue2, out tmpAttrb);
+                    pkcsRetVal = createAttribute(HSPKCS11Wrapper.CK_ATTRIBUTE_TYPE.CKA_DECRYPT, isTrue, out tmpAttrb);
                     if (pkcsRetVal != PKCS11ReturnCode.CKR_OK)
                     {
                         throw new PKCS11Exception("Failed to create CKA_DECRYPT attribute", pkcsRetVal);
