@@ -1210,7 +1210,7 @@ namespace OTP11Proc
         {
             PKCS11ReturnCode pkcsRetVal = PKCS11ReturnCode.CKR_OK;
             bool isTrue = true;
-            byte[] dataTerm = new byte[] { 0x01, 0x00, 0x01 };
+            byte[] publicExponent = new byte[] { 0x01, 0x00, 0x01 };
             CK_ATTRIBUTE? tmpAttrb = null;
             CK_ATTRIBUTE?[] pubKeyTmpl = null;
 
@@ -1296,7 +1296,7 @@ namespace OTP11Proc
 
 
                 /* CKA_PUBLIC_EXPONENT */
-                pkcsRetVal = createAttribute(HSPKCS11Wrapper.CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT, dataTerm, out tmpAttrb);
+                pkcsRetVal = createAttribute(HSPKCS11Wrapper.CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT, publicExponent, out tmpAttrb);
                 if (pkcsRetVal != PKCS11ReturnCode.CKR_OK)
                 {
                     throw new PKCS11Exception("Failed to create CKA_PUBLIC_EXPONENT attribute", pkcsRetVal);
@@ -1342,7 +1342,6 @@ namespace OTP11Proc
         {
             PKCS11ReturnCode pkcsRetVal = PKCS11ReturnCode.CKR_OK;
             bool isTrue = true;
-            byte[] dataTerm = new byte[] { 0x01, 0x00, 0x01 };
             CK_ATTRIBUTE? tmpAttrb = null;
             CK_ATTRIBUTE?[] privKeyTmpl = null;
 
